@@ -106,8 +106,9 @@ static int FieldsNumber(int f)
 
 int IDRCSetMatchFormatWithRotateImage(int *direct)
 {
-    int best = -1, bestTurns = 0, conf;
+    int best = -1, conf;
     double bestScore = -1;
+    PIX *bestTurned = NULL;
     *direct = 0;
     if (page == NULL)
         return -1;
@@ -115,26 +116,28 @@ int IDRCSetMatchFormatWithRotateImage(int *direct)
         PIX *turned = pixRotateOrth(page, turns);
         TessBaseAPISetImage2(api, turned);
         for (int f = 0; f < boxaaGetCount(formats); f++) {
+            int n = FieldsNumber(f);
             double score = 0;
-            for (int i = 0; i < FieldsNumber(f); i++) {
+            for (int i = 0; i < n; i++) {
                 TessDeleteText(ReadField(turned, f, i, &conf));
                 score += conf;
             }
-            score /= FieldsNumber(f);
+            score /= n;
             if (score > bestScore) {
                 bestScore = score;
                 best = f;
-                bestTurns = turns;
+                *direct = turns;
+                pixDestroy(&bestTurned);
+                bestTurned = pixClone(turned);
             }
         }
         pixDestroy(&turned);
     }
     if (best < 0)
         return -1;
-    PIX *turned = pixRotateOrth(page, bestTurns);
     pixDestroy(&page);
-    page = turned;
-    *direct = bestTurns;
+    page = bestTurned;
+    TessBaseAPISetImage2(api, page);
     matched = best;
     return best;
 }
@@ -149,7 +152,6 @@ int IDRCGetOneExtractFieldText(int num, char *buf, int size)
     int conf;
     if (matched < 0 || num < 0 || num >= FieldsNumber(matched))
         return 1;
-    TessBaseAPISetImage2(api, page);
     char *text = ReadField(page, matched, num, &conf);
     int n = text == NULL ? 0 : strlen(text);
     while (n > 0 && (text[n - 1] == '\n' || text[n - 1] == ' '))
