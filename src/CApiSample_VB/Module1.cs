@@ -84,7 +84,7 @@ namespace CAPISample_VB
         // Modele level functions
         //
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining | System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
-        public static void ErrorMsg(int ret, ref string msg)
+        public static void ErrorMsg(int ret, string msg)
         {
             if (ret != 0)
             {
@@ -100,9 +100,7 @@ namespace CAPISample_VB
             double lastAngle = default;
             int lastDirect = default;
             string fname;
-            string doneStr = "";
             int ret;
-            int nret;
             StreamReader sr = null;
             StringBuilder fBuf = new StringBuilder(1024);
 
@@ -123,9 +121,7 @@ namespace CAPISample_VB
             // initialize idr functions
             //
             ret = IDRCInitExtractFields(3);
-            nret = ret;
-            doneStr = "初期化エラー2";
-            ErrorMsg(nret, ref doneStr);
+            ErrorMsg(ret, "初期化エラー2");
 
             //
             // プログラム引数で指定したすべてのフォーマットファイルを登録する
@@ -134,9 +130,7 @@ namespace CAPISample_VB
             {
                 Console.WriteLine(cmdArgs[i]);
                 ret = IDRCAddFormatFile(GetSJISCodeBytes(cmdArgs[i]));
-                nret = ret;
-                doneStr = "IDRCAddFormatFile エラー(" + cmdArgs[i] + ")";
-                ErrorMsg(nret, ref doneStr);
+                ErrorMsg(ret, "IDRCAddFormatFile エラー(" + cmdArgs[i] + ")");
             }
 
             // check format file number (must equal to cmdArgs.GetLength(0))
