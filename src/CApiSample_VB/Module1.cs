@@ -221,15 +221,10 @@ namespace CAPISample_VB
 
         public static byte[] GetSJISCodeBytes(string strings)
         {
-            byte[] GetSJISCodeBytesRet;
-            {
-                byte[] bytes = Encoding.Default.GetBytes(strings);
-                bytes = (byte[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(bytes, new byte[checked(bytes.GetLength(0) + 1 + 1)]);
-                bytes[checked(bytes.GetLength(0) - 1)] = 0;
-                GetSJISCodeBytesRet = bytes;
-            }
-
-            return GetSJISCodeBytesRet;
+            byte[] bytes = Encoding.Default.GetBytes(strings);
+            bytes = (byte[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(bytes, new byte[checked(bytes.GetLength(0) + 1 + 1)]);
+            bytes[checked(bytes.GetLength(0) - 1)] = 0;
+            return bytes;
         }
     }
 }
