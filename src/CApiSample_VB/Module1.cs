@@ -197,9 +197,8 @@ namespace CAPISample_VB
             catch (Exception ex)
             {
                 Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
-                var e = ex;
                 Console.WriteLine("The file could not be read:");
-                Console.WriteLine(e.Message);
+                Console.WriteLine(ex.Message);
                 Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
             }
             finally
